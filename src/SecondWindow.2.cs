@@ -164,22 +164,74 @@ namespace ParkEditor
 
         /// <summary>
         /// Registers WindowHandler as an Il2Cpp type implementing INetworkPrefabInstanceHandler,
-        /// then loads the saved placements. A missing file or unreadable JSON leaves an empty list,
-        /// so _placements is never null afterwards.
+        /// then loads the saved placements, or the bundled default when nothing is saved yet.
+        /// Unreadable JSON leaves an empty list, so _placements is never null afterwards.
         /// </summary>
         public static void Init()
         {
             ClassInjector.RegisterTypeInIl2Cpp<WindowHandler>(new() { Interfaces = new[] { typeof(INetworkPrefabInstanceHandler) } });
             try
             {
-                var jsonString = Plugin.ReadData("window2.json");
+                var jsonString = File.Exists(FilePath) ? File.ReadAllText(FilePath) : Plugin.ReadData("window2.json");
                 _placements = jsonString is null ? null : JsonSerializer.Deserialize<List<WindowPlacement>>(jsonString);
             }
             catch (Exception ex) { Plugin.L.LogError($"window2.json: {ex.Message}"); }
             if (_placements is null) _placements = new();
         }
 
-        private static void SavePlacements() { }
+        private static void SavePlacements()
+        {
+            try
+            {
+                Directory.CreateDirectory(Plugin.DataDir);
+                File.WriteAllText(FilePath, JsonSerializer.Serialize(_placements));
+            }
+            catch (Exception ex) { Plugin.L.LogError($"window2.json: {ex.Message}"); }
+        }
+
+        /// <summary>
+        /// Runs every frame. Registers the network handlers on each new NetworkManager and keeps the
+        /// switch's texts in the game's language; on the host it then keeps the clone and its desk
+        /// spawned as the active scene's placement says, respawns them when a change is due, and
+        /// dispatches the queue.
+        /// </summary>
+        public static void Tick()
+        {
+            var nm = NetworkManager.Singleton;
+            if (nm == null) return;
+            // Every peer registers, so that clients build the clone and the pieces through CreateForNetwork.
+            if (_registeredOn != nm)
+            {
+                foreach (var kind in new[] { Hash, PcHash, PrinterHash, SwitchHash })
+                {
+                    if (!_handlers.TryGetValue(kind, out var h)) _handlers[kind] = h = new WindowHandler { Kind = kind };
+                    nm.PrefabHandler.AddHandler(kind, h.Cast<INetworkPrefabInstanceHandler>());
+                }
+                _registeredOn = nm;
+            }
+            var now = Time.unscaledTime;
+            if (now >= _nextLangCheck)
+            {
+                _nextLangCheck = now + 1f;
+                if (LanguageCode() != _shownLanguage) UpdateLabel();
+            }
+            if (!IsHost) return;
+
+            var p = Current;
+            if (_respawnAt >= 0f && now >= _respawnAt) { _respawnAt = -1f; Despawn(); }
+            if (p == null) { if (Spawned != null) Despawn(); return; }
+            // While a respawn is pending nothing new is spawned before its time.
+            if (Spawned == null && _respawnAt < 0f && Template() != null)
+            {
+                _spawned = CreateClone(Store.V(p.Pos), Quaternion.Euler(0f, p.Yaw, 0f));
+                _spawned.Spawn(true);
+                _piecesFailed = false;
+            }
+            if (Spawned == null) return;
+            if (_respawnPiecesAt >= 0f && now >= _respawnPiecesAt) { _respawnPiecesAt = -1f; _piecesFailed = false; DespawnPieces(); }
+            if (!_piecesFailed && !_pieces.Values.Any(Alive)) SpawnPieces(p);
+            Dispatch();
+        }
 
         /// <summary>
         /// The placement for the active scene's name, or null when the host has placed no second
@@ -705,7 +757,7 @@ namespace ParkEditor
             // Only the front guest is moved, and only from a busy window to a free one. For
             // example, a guest heading for _a while _a has no free slot and _b has one is sent to
             // _b. When both windows are busy, or both are free, the guest keeps the same target.
-            var fa = _a.AreInteractionSlotsFree, fb = _b.AreInteractionSlotsFree;
+            bool fa = _a.AreInteractionSlotsFree, fb = _b.AreInteractionSlotsFree;
             TicketStation to = null;
             if (t.Pointer == _a.Pointer && !fa && fb) to = _b;
             else if (t.Pointer == _b.Pointer && !fb && fa) to = _a;
