@@ -11,10 +11,8 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class BepInPlugin : Attribute
     {
-        public BepInPlugin(string GUID, string Name, string Version) => (this.GUID, this.Name, this.Version) = (GUID, Name, Version);
-        public string GUID { get; }
+        public BepInPlugin(string GUID, string Name, string Version) => this.Name = Name;
         public string Name { get; }
-        public string Version { get; }
     }
 
     public static class Paths

@@ -23,7 +23,7 @@ namespace I2.Loc
 
     public class LanguageData
     {
-        public string Name, Code;
+        public string Code;
     }
 
     public class TermData

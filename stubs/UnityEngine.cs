@@ -11,7 +11,7 @@ using UnityEngine.Events;
 
 namespace UnityEngine
 {
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsSortMode { None }
 
     public class Object : Il2CppSystem.Object
     {
