@@ -7,6 +7,7 @@ using System.Collections;
 using System.Reflection;
 using System.Text.Json;
 using Il2CppInterop.Runtime.Injection;
+using Il2CppInterop.Runtime.InteropTypes;
 using UnityEngine.Events;
 
 namespace UnityEngine
@@ -314,11 +315,9 @@ namespace UnityEngine
                 if (f == null || f.IsNotSerialized) continue;
                 f.SetValue(objectToOverwrite, f.FieldType != typeof(UnityEvent) ? p.Value.Deserialize(f.FieldType)
                     : new UnityEvent(p.Value.EnumerateArray().Select(c => new PersistentCall(
-                        (Object)Find((IntPtr)c[0].GetInt64()), c[1].GetString(), c[2].GetBoolean(), (UnityEventCallState)c[3].GetInt32()))));
+                        (Object)Il2CppObjectBase.Find((IntPtr)c[0].GetInt64()), c[1].GetString(), c[2].GetBoolean(), (UnityEventCallState)c[3].GetInt32()))));
             }
         }
-
-        static Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase Find(IntPtr p) => Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase.Find(p);
     }
 }
 
@@ -393,8 +392,7 @@ namespace UnityEngine.SceneManagement
         /// <summary>Destroys the objects of the scene before, but not those kept across scenes.</summary>
         public static void LoadScene(string sceneName)
         {
-            foreach (var g in GameObject.All.ToArray())
-                if (g.transform.parent == null && !g._kept) Object.Destroy(g);
+            foreach (var g in _active.GetRootGameObjects()) Object.Destroy(g);
             _active = new() { name = sceneName };
         }
     }
