@@ -2,14 +2,9 @@
  * Holds the saved placement of the second ticket window and the network prefab handler that
  * creates and destroys its objects when Netcode spawns or despawns them.
  */
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using Il2CppInterop.Runtime.Attributes;
 using Il2CppInterop.Runtime.Injection;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using Unity.Netcode;
-using Unity.Netcode.Components;
 
 namespace ParkEditor;
 

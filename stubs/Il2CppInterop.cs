@@ -90,9 +90,3 @@ namespace Il2CppInterop.Runtime.Injection
         public static void DerivedConstructorBody(Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase obj) { }
     }
 }
-
-// Only so that src/'s using of this namespace resolves; src/ uses none of its types.
-namespace Il2CppInterop.Runtime.Attributes
-{
-    public sealed class HideFromIl2CppAttribute : Attribute { }
-}

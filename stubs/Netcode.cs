@@ -72,9 +72,3 @@ namespace Unity.Netcode
         }
     }
 }
-
-// Only so that src/'s using of this namespace resolves; src/ uses none of its types.
-namespace Unity.Netcode.Components
-{
-    public class NetworkTransform : MonoBehaviour { }
-}

@@ -397,9 +397,3 @@ namespace UnityEngine.SceneManagement
         }
     }
 }
-
-// Only so that src/'s using of this namespace resolves; src/ uses none of its types.
-namespace UnityEngine.UI
-{
-    public class Graphic : MonoBehaviour { }
-}
