@@ -43,11 +43,11 @@ internal static class Items
         var l = new List<BaseItem>();
         var i = sp.Item;
         if (i != null) l.Add(i);
-        var pile = sp.LinkedItems;
-        if (pile != null)
-            for (int k = 0; k < pile.Count; k++)
+        var linked = sp.LinkedItems;
+        if (linked != null)
+            for (int k = 0; k < linked.Count; k++)
             {
-                var x = pile[k];
+                var x = linked[k];
                 // Items are compared by native pointer, so the main item listed again in
                 // LinkedItems is kept only once.
                 if (x != null && !l.Any(e => e.Pointer == x.Pointer)) l.Add(x);
@@ -61,7 +61,7 @@ internal static class Items
         item = t.GetComponentInParent<BaseItem>();
         if (item == null || item.inInventory) return null;
         ItemSpawner best = null;
-        float bd = 0.2f;
+        float bestDistance = 0.2f;
         foreach (var sp in Spawners())
         {
             if (sp == null) continue;
@@ -69,7 +69,7 @@ internal static class Items
             // if an earlier spawner was nearer.
             foreach (var x in ItemsOf(sp)) if (x.Pointer == item.Pointer) return sp;
             float d = Vector3.Distance(sp.transform.position, item.transform.position);
-            if (d < bd) { bd = d; best = sp; }
+            if (d < bestDistance) { bestDistance = d; best = sp; }
         }
         return best;
     }
