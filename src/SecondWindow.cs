@@ -5,7 +5,7 @@
  * NetworkObject. Each copy is tagged with one of the hash constants, and CreateForNetwork routes a
  * request to the matching builder. Placements are kept per scene name: Place, Nudge, Save,
  * CopyPlacement and the piece setters change them and set the respawn timers. Dispatch moves the
- * front guest between the original (_a) and the clone (_b), and the switch's OnToggle flips the
+ * front guest between the original station and the clone, and the switch's OnToggle flips the
  * placement's Closed flag, which ApplyOpen and UpdateLabel reflect.
  */
 using System;
@@ -94,11 +94,11 @@ namespace ParkEditor
         /// <summary>
         /// The map's original ticket station, cached by Dispatch.
         /// </summary>
-        private static TicketStation _a;
+        private static TicketStation _originalStation;
         /// <summary>
         /// The clone's TicketStation, cached by Dispatch and cleared by Despawn.
         /// </summary>
-        private static TicketStation _b;
+        private static TicketStation _cloneStation;
         public static bool IsHost => NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer;
 
         private const string CloneName = "TicketStation (ParkEditor window 2)";
@@ -241,7 +241,7 @@ namespace ParkEditor
             get
             {
                 var scene = SceneManager.GetActiveScene().name;
-                return Enumerable.FirstOrDefault(_placements, p => p.Scene == scene);
+                return _placements.FirstOrDefault(p => p.Scene == scene);
             }
         }
 
@@ -297,8 +297,7 @@ namespace ParkEditor
             // parent holds a child named TicketComputer. That object is the printer's slot on the
             // desk, and its parent is the desk. Printers with no such ancestor are skipped. The
             // open-park button may be null.
-            Transform pc0 = null, openPark0 = null;
-            printer = pc = pc0; openPark = openPark0;
+            printer = pc = openPark = null;
             foreach (var p in UnityEngine.Object.FindObjectsByType(Il2CppType.Of<TicketPrinterInteractable>(), FindObjectsSortMode.None))
             {
                 var pr = p.TryCast<TicketPrinterInteractable>();
@@ -318,8 +317,7 @@ namespace ParkEditor
 
         private static Transform TemplateOf(uint kind)
         {
-            Transform printer, pc, openPark;
-            if (!DeskTemplates(out printer, out pc, out openPark)) return null;
+            if (!DeskTemplates(out var printer, out var pc, out var openPark)) return null;
             // Null when the map has no desk; for the switch it can also be null when the desk has
             // no OpenParkButton.
             return kind == PcHash ? pc : kind == PrinterHash ? printer : openPark;
@@ -402,8 +400,7 @@ namespace ParkEditor
         // The desk copied as one, split into one inactive holder per piece. null when the map has no ticket desk.
         private static Dictionary<uint, GameObject> BuildSet()
         {
-            Transform printer, pc, openPark;
-            if (!DeskTemplates(out printer, out pc, out openPark))
+            if (!DeskTemplates(out var printer, out var pc, out var openPark))
             { Plugin.L.LogError("Second desk: no ticket printer/computer in this scene"); return null; }
 
             // The desk is the printer slot's parent, as found by DeskTemplates.
@@ -482,13 +479,13 @@ namespace ParkEditor
                 // Serialized fields of the original button are carried over to a plain
                 // InteractableBase through JSON; if either step fails, the new component keeps its
                 // defaults.
-                try { copy = JsonUtility.ToJson((Il2CppSystem.Object)twin); }
+                try { copy = JsonUtility.ToJson(twin); }
                 catch (Exception ex) { Plugin.L.LogWarning($"Switch: copy settings: {ex.Message}"); }
                 UnityEngine.Object.DestroyImmediate(twin);
             }
             var b = model.gameObject.AddComponent<InteractableBase>();
             if (copy != null)
-                try { JsonUtility.FromJsonOverwrite(copy, (Il2CppSystem.Object)b); }
+                try { JsonUtility.FromJsonOverwrite(copy, b); }
                 catch (Exception ex) { Plugin.L.LogWarning($"Switch: apply settings: {ex.Message}"); }
             b.OutlineController = model.GetComponent<OutlineController>();
             // Switches off the day-cycle, task, single-use, price and item rules that the copied
@@ -608,7 +605,7 @@ namespace ParkEditor
         private static void UpdateLabel()
         {
             // Drops texts destroyed with a despawned switch.
-            _switchTexts.RemoveAll(new Predicate<TMP_Text>(t => t == null));
+            _switchTexts.RemoveAll(t => t == null);
             var p = Current;
             // On clients, or with no placement, the status labels are left blank, their colours
             // untouched and the dome is not tinted; only the sign is written.
@@ -651,11 +648,11 @@ namespace ParkEditor
         private static void ApplyOpen()
         {
             // Does nothing until Dispatch has cached the clone's station.
-            if (_b == null) return;
+            if (_cloneStation == null) return;
             var p = Current;
             // With no placement the clone counts as open.
-            _b.CanBeUsedByVisitor = p == null || !p.Closed;
-            _b.CanBeUsedByStaff = false;
+            _cloneStation.CanBeUsedByVisitor = p == null || !p.Closed;
+            _cloneStation.CanBeUsedByStaff = false;
         }
 
         // =====================================================================
@@ -722,14 +719,14 @@ namespace ParkEditor
         {
             // Both stations are cached between calls. A clone whose Il2Cpp pointer is zero has
             // been destroyed and is fetched again, and ApplyOpen is applied to the new one.
-            if (_a == null) _a = Template();
-            if (_b == null || _b.Pointer == IntPtr.Zero)
+            if (_originalStation == null) _originalStation = Template();
+            if (_cloneStation == null || _cloneStation.Pointer == IntPtr.Zero)
             {
-                _b = _spawned.GetComponent<TicketStation>();
+                _cloneStation = _spawned.GetComponent<TicketStation>();
                 ApplyOpen();
             }
-            if (_a == null || _b == null) return;
-            var q = _a.Queue;
+            if (_originalStation == null || _cloneStation == null) return;
+            var q = _originalStation.Queue;
             // An empty or missing queue means there is no one to dispatch.
             if (q == null || q.Queue == null || q.Queue.Count == 0) return;
 
@@ -742,24 +739,24 @@ namespace ParkEditor
                     var brain = q.Queue[i];
                     // Guests are matched by native pointer, because managed wrappers of the same
                     // station need not be equal.
-                    if (brain != null && brain.TargetInteraction != null && brain.TargetInteraction.Pointer == _b.Pointer)
-                        brain.TargetInteraction = _a;
+                    if (brain != null && brain.TargetInteraction != null && brain.TargetInteraction.Pointer == _cloneStation.Pointer)
+                        brain.TargetInteraction = _originalStation;
                 }
                 return;
             }
 
-            // Only the front guest is moved, and only from a busy window to a free one.
             var target = q.Queue[0];
             if (target == null) return;
             var t = target.TargetInteraction;
             if (t == null) return;
             // Only the front guest is moved, and only from a busy window to a free one. For
-            // example, a guest heading for _a while _a has no free slot and _b has one is sent to
-            // _b. When both windows are busy, or both are free, the guest keeps the same target.
-            bool fa = _a.AreInteractionSlotsFree, fb = _b.AreInteractionSlotsFree;
+            // example, a guest heading for the original while it has no free slot and the clone has
+            // one is sent to the clone. When both windows are busy, or both are free, the guest keeps
+            // the same target.
+            bool originalFree = _originalStation.AreInteractionSlotsFree, cloneFree = _cloneStation.AreInteractionSlotsFree;
             TicketStation to = null;
-            if (t.Pointer == _a.Pointer && !fa && fb) to = _b;
-            else if (t.Pointer == _b.Pointer && !fb && fa) to = _a;
+            if (t.Pointer == _originalStation.Pointer && !originalFree && cloneFree) to = _cloneStation;
+            else if (t.Pointer == _cloneStation.Pointer && !cloneFree && originalFree) to = _originalStation;
             if (to == null) return;
             target.TargetInteraction = to;
         }
@@ -767,7 +764,7 @@ namespace ParkEditor
         private static void Despawn()
         {
             // Cleared first so Dispatch fetches the station again after the next spawn.
-            _b = null;
+            _cloneStation = null;
             if (Spawned != null) _spawned.Despawn(true);
             _spawned = null;
             DespawnPieces();
@@ -815,15 +812,15 @@ namespace ParkEditor
             var template = Template();
             if (template == null) return null;
             var guest = Child(template.transform, "Interaction Position");
-            var stand = Store.V(p.Pos);
-            var forward0 = Quaternion.Euler(0f, p.Yaw, 0f);
+            var root = Store.V(p.Pos);
+            var oldForward = Quaternion.Euler(0f, p.Yaw, 0f);
             // The guest spot's current world position, derived from the saved root and yaw.
-            var guestPosition0 = stand + forward0 * Quaternion.Inverse(template.transform.rotation) * (guest.position - template.transform.position);
+            var guestPosition = root + oldForward * Quaternion.Inverse(template.transform.rotation) * (guest.position - template.transform.position);
             var yaw = p.Yaw + dyaw;
             var forward = Quaternion.Euler(0f, yaw, 0f);
             // The root is solved again for the new yaw, so turning pivots around the guest spot
             // instead of the root, and delta then moves the whole window.
-            Save(guestPosition0 - forward * Quaternion.Inverse(template.transform.rotation) * (guest.position - template.transform.position) + delta, yaw);
+            Save(guestPosition - forward * Quaternion.Inverse(template.transform.rotation) * (guest.position - template.transform.position) + delta, yaw);
             return null;
         }
 
@@ -861,7 +858,7 @@ namespace ParkEditor
         public static bool CopyPlacement(string fromScene, Func<Vector3, Vector3> map, Quaternion turn)
         {
             if (!IsHost) return false;
-            var p = Enumerable.FirstOrDefault(_placements, x => x.Scene == fromScene);
+            var p = _placements.FirstOrDefault(x => x.Scene == fromScene);
             if (p == null) return false;
             var scene = SceneManager.GetActiveScene().name;
             try
@@ -922,12 +919,12 @@ namespace ParkEditor
         {
             // Empty while no clone is spawned; points whose child object is missing are left out.
             var r = new List<(Vector3 pos, string tip)>();
-            var ns = Spawned;
-            if (ns == null) return r;
-            var t = ns.transform;
+            var clone = Spawned;
+            if (clone == null) return r;
+            var t = clone.transform;
             var stand = Child(t, "Interaction Position");
-            var openClosed = Current;
-            if (stand != null) r.Add((stand.position, openClosed != null && openClosed.Closed ? "ГОСТЬ (окно 2 закрыто)" : "ГОСТЬ (окно 2)"));
+            var placement = Current;
+            if (stand != null) r.Add((stand.position, placement != null && placement.Closed ? "ГОСТЬ (окно 2 закрыто)" : "ГОСТЬ (окно 2)"));
             var work = Child(t, "Staff Spot");
             if (work != null) r.Add((work.position, "КАССИР 2 (только игрок)"));
             var exit = Child(t, "Exit Point");
